@@ -74,7 +74,7 @@ public partial class AccountViewModel : ObservableObject
         // navigation to login.
         _selected.Clear();
         await _session.LogoutAsync();
-        await _catalogRefresh.RefreshAsync("post-logout", force: false);
+        await _catalogRefresh.RefreshAsync("post-logout", includeShare: false);
         _nav.NavigateTo("login");
     }
 }

@@ -192,7 +192,7 @@ public partial class HomeViewModel : ObservableObject
     /// <summary>
     /// Sentinel chosen so the first computed display never compares equal and is always published.
     /// </summary>
-    private TimeDisplay _lastDisplay = new(TimeDisplayMode.Unlimited, long.MinValue, "__init__");
+    private TimeDisplay _lastDisplay = new(TimeDisplayMode.Message, long.MinValue, "__init__");
     [ObservableProperty] private TimeDisplay _display;
 
     [ObservableProperty] private string _homeLineFlagImage = "/Resources/flag_0.png";
@@ -293,32 +293,32 @@ public partial class HomeViewModel : ObservableObject
             case ConnectAction.NoNetwork:
                 AppDialog.Show(Loc.S("home_no_network"), Loc.S("common_tip"));
                 break;
-            case ConnectAction.Disconnect:
+            case ConnectAction.StopVpn:
                 _logger.LogInformation("User action: disconnect requested");
                 await _conn.DisconnectAsync();
                 break;
-            case ConnectAction.ForceUpgradeVip:
+            case ConnectAction.VipExpired:
                 if (AppDialog.Confirm(Loc.S("home_vip_expired"), Loc.S("common_tip"), Loc.S("dialog_renew"), Loc.S("common_cancel")))
                     _nav.NavigateTo("subscription");
                 break;
-            case ConnectAction.ForceUpgradeSvip:
+            case ConnectAction.SvipExpired:
                 if (AppDialog.Confirm(Loc.S("home_svip_expired"), Loc.S("common_tip"), Loc.S("dialog_renew"), Loc.S("common_cancel")))
                     _nav.NavigateTo("subscription");
                 break;
-            case ConnectAction.ForceUpgradeNeedClaim:
+            case ConnectAction.NeedDailyReward:
                 if (AppDialog.Confirm(Loc.S("home_need_daily_reward"), Loc.S("common_tip"), Loc.S("dialog_go_daily"), Loc.S("common_cancel")))
                     await ClaimDailyRewardCoreAsync();
                 break;
-            case ConnectAction.ForceUpgradeGeneric:
+            case ConnectAction.NeedUpgrade:
                 var chosen = AppDialog.Choose(Loc.S("home_need_upgrade"), Loc.S("dialog_upgrade"), Loc.S("dialog_share"));
                 // Choose returns null when the dialog is dismissed; nothing happens in that case.
                 if (chosen == true) _nav.NavigateTo("subscription");
                 else if (chosen == false) _nav.NavigateTo("share");
                 break;
-            case ConnectAction.Sing:
+            case ConnectAction.StartWithLock:
                 await StartVpnAsync(lockBudget: true);
                 break;
-            case ConnectAction.Hy:
+            case ConnectAction.StartOnly:
                 await StartVpnAsync(lockBudget: false);
                 break;
         }
@@ -343,9 +343,9 @@ public partial class HomeViewModel : ObservableObject
     {
         ConnectFailureStage.NodeInfoFetch => "conn_fail_nodeinfo",
         ConnectFailureStage.CoreStart => "conn_fail_core",
-        ConnectFailureStage.LocalPortOccupied => "conn_fail_localport",
-        ConnectFailureStage.TunAdapter => "conn_fail_tun",
-        ConnectFailureStage.Watchdog => "conn_fail_watchdog",
+        ConnectFailureStage.LocalPortBlocked => "conn_fail_localport",
+        ConnectFailureStage.TunStart => "conn_fail_tun",
+        ConnectFailureStage.WatchdogGaveUp => "conn_fail_watchdog",
         _ => "conn_fail_internal",
     };
 
@@ -498,7 +498,7 @@ public partial class HomeViewModel : ObservableObject
         ConnectionState.Connecting => Loc.S("home_status_connecting"),
         ConnectionState.Connected => Loc.S("home_status_connected"),
         ConnectionState.Disconnecting => Loc.S("home_status_disconnecting"),
-        ConnectionState.Failed => Loc.S("home_status_failed"),
+        ConnectionState.Error => Loc.S("home_status_failed"),
         _ => Loc.S("home_status_disconnected"),
     };
 

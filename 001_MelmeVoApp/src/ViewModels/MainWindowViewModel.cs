@@ -116,24 +116,24 @@ public partial class MainWindowViewModel : ObservableObject
         }
     }
 
-    private void OnMemberChanged(MemberInfo? m)
+    private void OnMemberChanged(Core.Models.MemberInfo? m)
     {
         IsLoggedIn = m?.IsLoggedIn ?? false;
         if (IsLoggedIn)
         {
             AccountAvatarImage = "/Resources/menu_logo.png";
-            // Only Normal and Mid members see an expiry line, and a missing ExpireTime shows as
+            // Only Vip and Svip members see an expiry line, and a missing ExpireTime shows as
             // "--".
-            AccountName = m!.Level is MemberLevel.Normal or MemberLevel.Mid
+            AccountName = m!.Level is MemberLevel.Vip or MemberLevel.Svip
                 ? Loc.S("account_expire_prefix") + (m.ExpireTime is { } expire ? $"{expire:yyyy-MM-dd HH:mm:ss}" : "--")
                 : Loc.S("account_normal_user");
             AccountBadgeImage = m!.Level switch
             {
-                MemberLevel.Normal => "/Resources/badge_vip.png",
-                MemberLevel.Mid => "/Resources/badge_svip.png",
+                MemberLevel.Vip => "/Resources/badge_vip.png",
+                MemberLevel.Svip => "/Resources/badge_svip.png",
                 _ => null,
             };
-            AccountBadgeVisible = m!.Level is MemberLevel.Normal or MemberLevel.Mid;
+            AccountBadgeVisible = m!.Level is MemberLevel.Vip or MemberLevel.Svip;
         }
         else
         {

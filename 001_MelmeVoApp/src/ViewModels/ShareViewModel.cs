@@ -223,7 +223,7 @@ public partial class ShareViewModel : ObservableObject
 
             // Only a fresh answer accepted after this visit entered may update the shared
             // recommendation state; it is applied only while this visit and session are current.
-            if (result.Source == CacheValueSource.Fresh
+            if (result.Source == CacheValueSource.Remote
                 && result.RequestSequence > _sequenceAtEntry)
             {
                 // Apply gets IsCurrent and IsSameSession as delegates rather than their present

@@ -60,7 +60,7 @@ public partial class SubscriptionViewModel : ObservableObject
         _catalog = r.Data;
         // Stale data is still rendered below; the notice only tells the user the latest fetch
         // failed.
-        if (r.Source == Core.Models.CacheValueSource.Stale)
+        if (r.Source == Core.Models.CacheValueSource.StaleFallback)
             _notice.Show(Loc.S("subscription_load_failed"));
         RefreshCards();
         // Counts both tiers whichever tab is shown, e.g. 3 VIP + 2 SVIP returns 5.
@@ -208,8 +208,8 @@ public partial class SubscriptionViewModel : ObservableObject
                 await _session.RefreshAsync();
             // 刷新会员资料成功后，若已升级 VIP/SVIP，再刷新线路/产品/分享等路由门控。
             // 会员资料失败（离线）则按 spec 保持当前门控，不触发目录刷新。
-            var lvl = _session.Current?.Level ?? MemberLevel.None;
-            // The catalog is refreshed only for a paid level; at None, offline or otherwise, the
+            var lvl = _session.Current?.Level ?? MemberLevel.Free;
+            // The catalog is refreshed only for a paid level; at Free, offline or otherwise, the
             // current gating is kept.
             if (lvl == MemberLevel.Vip || lvl == MemberLevel.Svip)
                 await _catalogRefresh.RefreshAsync("post-purchase-upgrade");

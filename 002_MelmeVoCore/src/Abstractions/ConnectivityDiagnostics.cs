@@ -2,9 +2,6 @@ using System.Collections.Generic;
 
 namespace MelmeVo.Core.Abstractions
 {
-    /// <summary>连接失败的阶段（有界枚举，对应 05 §4.2）</summary>
-    public enum ConnectFailureStage { EmptyCache, AllDomainsFailed, RemoteProbeFailed, PayloadRejected, DecryptFailed }
-
     /// <summary>一次连接尝试的失败原因（携带阶段与细节，CONSTITUTION 规则 8）</summary>
     public sealed record ConnectFailure(ConnectFailureStage Stage, string Detail);
 

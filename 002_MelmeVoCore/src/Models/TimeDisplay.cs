@@ -1,21 +1,22 @@
-namespace MelmeVo.Core.Models;
-
-/// <summary>
-/// 首页剩余时间计算结果。type:0=无、1=天时分秒倒计时、2=日期、3=文本提示。
-/// </summary>
-public sealed record TimeDisplay(TimeDisplayKind Kind, long Value, string? TipsKey = null)
+namespace MelmeVo.Core.Models
 {
     /// <summary>
-    /// Value is 0 here; for Count it holds seconds left, for Date Unix seconds, for Msg an extra
-    /// number for the text.
+    /// 会员倒计时的语义化三态（spec.md §4.2；TS 将毫秒改为**秒**——C 的 time 字段本就是秒）。
+    /// Message 是 **i18n 键**（如 "m000056"），由 UI 层查表渲染（spec.md §17.1 项 1），
+    /// 决定性逻辑（Mode）与语言无关，保持本层可单测。
     /// </summary>
-    public static TimeDisplay None() => new(TimeDisplayKind.None, 0);
-    public static TimeDisplay Count(long remainSeconds) => new(TimeDisplayKind.Countdown, remainSeconds);
-    public static TimeDisplay Date(long unixSeconds) => new(TimeDisplayKind.Date, unixSeconds);
-    public static TimeDisplay Msg(string key, long value = 0) => new(TimeDisplayKind.Text, value, key);
-}
+    /// <param name="Mode">三态决策</param>
+    /// <param name="Value">到期日模式=unix 秒；倒计时模式=剩余秒；其它模式忽略</param>
+    /// <param name="Message">i18n 键（仅 Message 模式）；UI 层查表渲染</param>
+    public readonly record struct TimeDisplay(TimeDisplayMode Mode, long Value, string Message)
+    {
+        /// <summary>真到期（>24h 且服务器时间耗 ≥120s）：Value=unix 秒 → "yyyy-mm-dd"</summary>
+        public static TimeDisplay Date(long unixSec) => new(TimeDisplayMode.ExpiryDate, unixSec, null!);
 
-/// <summary>
-/// The order gives None 0, Countdown 1, Date 2, Text 3, the numbers in the record's own summary.
-/// </summary>
-public enum TimeDisplayKind { None, Countdown, Date, Text }
+        /// <summary>倒计时（<24h 且 120s→0）：Value=剩余秒 → HH:mm:ss</summary>
+        public static TimeDisplay Count(long seconds) => new(TimeDisplayMode.Countdown, seconds, null!);
+
+        /// <summary>登录/等待等提示：Value=参数（如剩余秒）；MessageKey 为 i18n 键（如 "m000056"/"m000057"）</summary>
+        public static TimeDisplay Msg(string messageKey, long arg = 0) => new(TimeDisplayMode.Message, arg, messageKey);
+    }
+}
