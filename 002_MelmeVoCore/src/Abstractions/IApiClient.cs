@@ -26,4 +26,8 @@ public interface IApiClient
     /// lineId is expected to come from the catalog returned by GetLineListAsync.
     /// </summary>
     Task<ResResult<NodeConfig>> GetNodeInfoAsync(int lineId, CancellationToken ct = default);
+    /// <summary>
+    /// The start-up configuration; IAppBootstrap reads it at start and on every refresh.
+    /// </summary>
+    Task<ResResult<SystemConf>> GetSystemConfAsync(CancellationToken ct = default);
 }
