@@ -89,27 +89,27 @@ public sealed class Diagnostics : IDiagnostics
     {
         var steps = new List<DiagStep>();
         var watch = Stopwatch.StartNew();
-        UrlDiagReport Verdict(string name, string? failure, string verdict, string key)
+        bool Step(string name, string? failure)
         {
             steps.Add(new DiagStep(name, failure is null, failure ?? "ok", watch.ElapsedMilliseconds));
-            return new UrlDiagReport(url, verdict, key, steps);
+            return failure is null;
         }
+        UrlDiagReport Report(string verdict, string key) => new(url, verdict, key, steps);
 
-        if (!Uri.TryCreate(url.Trim(), UriKind.Absolute, out var uri) || uri.Scheme is not ("http" or "https"))
-            return Verdict("parse", "not an http(s) address", "invalid", "diag_url_invalid");
-        steps.Add(new DiagStep("parse", true, uri.AbsoluteUri, watch.ElapsedMilliseconds));
-        if (await ResolveAsync(uri.DnsSafeHost, ct) is { } dnsFailure)
-            return Verdict("dns", dnsFailure, "dns", "diag_url_dns_failed");
+        var valid = Uri.TryCreate(url.Trim(), UriKind.Absolute, out var uri) && uri.Scheme is "http" or "https";
+        if (!Step("parse", valid ? null : "not an http(s) address")) return Report("invalid", "diag_url_invalid");
+        if (!Step("dns", await ResolveAsync(uri!.DnsSafeHost, ct))) return Report("dns", "diag_url_dns_failed");
+        string? httpFailure = null;
         try
         {
+            // Any answer counts: the address is reachable, whatever the page says.
             using var response = await Http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct);
-            steps.Add(new DiagStep("http", true, $"HTTP {(int)response.StatusCode}", watch.ElapsedMilliseconds));
-            return new UrlDiagReport(url, "ok", "diag_url_ok", steps);
         }
         catch (Exception e) when (e is HttpRequestException || (e is TaskCanceledException && !ct.IsCancellationRequested))
         {
-            return Verdict("http", e.Message, "http", "diag_url_http_failed");
+            httpFailure = e.Message;
         }
+        return Step("http", httpFailure) ? Report("ok", "diag_url_ok") : Report("http", "diag_url_http_failed");
     }
 
     public Task<string> ExportDiagnosticBundleAsync(CancellationToken ct = default) => Task.Run(() =>
