@@ -23,6 +23,7 @@ using MelmeVo.Core.Abstractions;
 using MelmeVo.Infrastructure;
 using MelmeVo.Infrastructure.Common;
 using MelmeVo.Infrastructure.Proxy;
+using MelmeVo.Stubs.VpnEngine;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -193,12 +194,15 @@ public partial class App : Application
             args.Handled = true;
         };
 
-        var builder = Host.CreateApplicationBuilder();
+        // appsettings.json sits beside the program, whatever folder it was started from.
+        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.ClearProviders();
         // Passing false leaves the Serilog logger undisposed by the host. OnExit closes it with
         // CloseAndFlush.
         builder.Logging.AddSerilog(Log.Logger, false);
         DependencyInjection.AddInfrastructure(builder.Services, false);
+        // The native engine, TUN adapter and route table are stand-ins here (stubs/VpnEngine).
+        builder.Services.AddVpnEngineStandIn();
 
         builder.Services.AddSingleton<INavigationService, NavigationService>();
         builder.Services.AddSingleton<IPageFactory, PageFactory>();

@@ -112,6 +112,7 @@ public partial class HomeViewModel : ObservableObject
         {
             ConnectionStatusText = StatusTextFor(State);
             RefreshSelectedLine();
+            OnPropertyChanged(nameof(TimeText));
         });
 
         // State must be read before ApplyStatus and Tick, because both depend on the current
@@ -193,7 +194,15 @@ public partial class HomeViewModel : ObservableObject
     /// Sentinel chosen so the first computed display never compares equal and is always published.
     /// </summary>
     private TimeDisplay _lastDisplay = new(TimeDisplayMode.Message, long.MinValue, "__init__");
-    [ObservableProperty] private TimeDisplay _display;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(TimeText))] private TimeDisplay _display;
+
+    /// <summary> Display in words: the expiry date, the countdown, or the tip (naming the tier for members). </summary>
+    public string TimeText => Display.Mode switch
+    {
+        TimeDisplayMode.ExpiryDate => string.Format(CultureInfo.CurrentCulture, Loc.S("home_time_expiry"), TimeFormat.ExpiryDate(Display.Value)),
+        TimeDisplayMode.Countdown => TimeFormat.SecondsToHms(Display.Value),
+        _ => string.Format(CultureInfo.CurrentCulture, Loc.S(Display.Message), Loc.S(Display.Value == (int)MemberLevel.Svip ? "level_svip" : "level_vip")),
+    };
 
     [ObservableProperty] private string _homeLineFlagImage = "/Resources/flag_0.png";
     [ObservableProperty] private string _homeLineName = Loc.S("home_free_line");
@@ -322,6 +331,64 @@ public partial class HomeViewModel : ObservableObject
                 await StartVpnAsync(lockBudget: false);
                 break;
         }
+    }
+
+    /// <summary>
+    /// Connects the selected line, or the free line when none is picked. With lockBudget the day's
+    /// free time is locked once connected; until then the countdown still reads as used up, so the
+    /// pending flag keeps Tick from cutting the new connection.
+    /// </summary>
+    private async Task StartVpnAsync(bool lockBudget)
+    {
+        var lineId = _selected.LineId ?? FreeLineId;
+        _logger.LogInformation("User action: connect line {LineId} (lockBudget={LockBudget})", lineId, lockBudget);
+        _budgetLockPending = lockBudget;
+        bool connected;
+        try
+        {
+            connected = await _conn.ConnectAsync(lineId);
+            if (connected && lockBudget) _coord.SetLocalEndTime(_timeState.CurrentDay());
+        }
+        finally
+        {
+            _budgetLockPending = false;
+        }
+        Tick();
+        if (!connected) ReportConnectFailure(lineId);
+    }
+
+    /// <summary>
+    /// Smart or global routing. Refused while a flow or a transition runs; a running connection is
+    /// made again so the engine takes the new mode.
+    /// </summary>
+    public async Task<bool> SwitchModeAsync(bool global)
+    {
+        if (!TryEnterFlow()) return false;
+        try
+        {
+            _logger.LogInformation("User action: route mode -> {Mode}", global ? "global" : "smart");
+            _mode.Set(global);
+            OnPropertyChanged(nameof(IsGlobalMode));
+            if (State == ConnectionState.Connected && _conn.CurrentLineId is int lineId)
+            {
+                await _conn.DisconnectAsync();
+                if (!await _conn.ConnectAsync(lineId)) ReportConnectFailure(lineId);
+            }
+            return true;
+        }
+        finally
+        {
+            _flowBusy = false;
+            if (_referrals != null) _referrals.InteractionBusy = false;
+        }
+    }
+
+    private void ReportConnectFailure(int lineId)
+    {
+        var stage = _conn.LastFailure?.Stage ?? ConnectFailureStage.Internal;
+        _logger.LogWarning("Connect to line {LineId} failed at {Stage}: {Error}", lineId, stage, _conn.LastError);
+        TriggerAutoDiagnosis(lineId);
+        AppDialog.Show(Loc.S(FailureMessageKey(stage)), Loc.S("common_tip"));
     }
 
     /// <summary>
