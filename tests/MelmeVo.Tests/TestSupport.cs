@@ -51,8 +51,11 @@ public sealed class Client : IDisposable
     public Client(string baseUrl, string? dataDir = null, int? socksPort = null)
     {
         DataDir = dataDir ?? Path.Combine(Path.GetTempPath(), $"melmevo-{Guid.NewGuid():N}");
-        Time = new FakeTimeProvider(DateTimeOffset.UtcNow);
-        Time.SetLocalTimeZone(TimeZoneInfo.Utc);
+        var now = DateTimeOffset.UtcNow;
+        Time = new FakeTimeProvider(now);
+        // Local time starts at noon, so a test that moves the clock by hours stays within one day.
+        var offset = TimeSpan.FromMinutes(Math.Round((TimeSpan.FromHours(12) - now.TimeOfDay).TotalMinutes));
+        Time.SetLocalTimeZone(TimeZoneInfo.CreateCustomTimeZone("noon", offset, "noon", "noon"));
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["Backend:BaseUrl"] = baseUrl,
