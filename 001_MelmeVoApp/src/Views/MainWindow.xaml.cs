@@ -218,7 +218,7 @@ public partial class MainWindow : Window
             ConnectionState.Connected     => MelmeVo.App.Localization.Loc.S("home_status_connected"),
             ConnectionState.Connecting    => MelmeVo.App.Localization.Loc.S("home_status_connecting"),
             ConnectionState.Disconnecting => MelmeVo.App.Localization.Loc.S("home_status_disconnecting"),
-            ConnectionState.Error        => MelmeVo.App.Localization.Loc.S("home_status_failed"),
+            ConnectionState.Error         => MelmeVo.App.Localization.Loc.S("home_status_failed"),
             _                             => MelmeVo.App.Localization.Loc.S("home_status_disconnected"),
         };
         // For Connected this gives "MelmeVo — " followed by the localized connected text.
