@@ -14,7 +14,8 @@ internal static class CachedFetch
     public static async Task<ResResult<T>> GetAsync<T>(ITwoLevelCache cache, string key,
         Func<CancellationToken, Task<ResResult<T>>> fetch, bool forceRefresh, CancellationToken ct) where T : class
     {
-        var before = await cache.PeekWithSourceAsync<T>(key, ct);
+        // Only a read that may be answered by the cache needs to know which level answers it.
+        var before = forceRefresh ? null : await cache.PeekWithSourceAsync<T>(key, ct);
         ResResult<T>? remote = null;
         var value = await cache.GetOrFetchAsync<T>(key, async c =>
         {
@@ -22,7 +23,7 @@ internal static class CachedFetch
             return remote.IsSuccess ? remote.Data : null;
         }, forceRefresh, ct);
 
-        if (remote is null) return new() { Code = ApiCodes.Ok, Data = value, Source = before.Source };
+        if (remote is null) return new() { Code = ApiCodes.Ok, Data = value, Source = before!.Source };
         if (remote.IsSuccess)
         {
             remote.Source = CacheValueSource.Remote;

@@ -368,7 +368,6 @@ public partial class HomeViewModel : ObservableObject
         {
             _logger.LogInformation("User action: route mode -> {Mode}", global ? "global" : "smart");
             _mode.Set(global);
-            OnPropertyChanged(nameof(IsGlobalMode));
             if (State == ConnectionState.Connected && _conn.CurrentLineId is int lineId)
             {
                 await _conn.DisconnectAsync();
