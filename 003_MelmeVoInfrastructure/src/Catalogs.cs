@@ -7,7 +7,8 @@ namespace MelmeVo.Infrastructure;
 /// <summary>
 /// A catalog read through the two-level cache, with the result's Source saying where it came from:
 /// Memory or File for a cache hit, Remote for a fresh answer (numbered by RemoteRequestSequence), and
-/// StaleFallback when the fetch failed and a cached copy was served.
+/// StaleFallback when the backend could not be reached and a cached copy was served. Any other
+/// failure is returned as it came.
 /// </summary>
 internal static class CachedFetch
 {
@@ -30,7 +31,7 @@ internal static class CachedFetch
             remote.RequestSequence = RemoteRequestSequence.Next();
             return remote;
         }
-        return value is null
+        return value is null || remote.Code != ApiCodes.NetworkError
             ? remote
             : new() { Code = ApiCodes.Ok, Msg = remote.Msg, Data = value, Source = CacheValueSource.StaleFallback };
     }

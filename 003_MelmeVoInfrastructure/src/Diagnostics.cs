@@ -116,7 +116,8 @@ public sealed class Diagnostics : IDiagnostics
     {
         Directory.CreateDirectory(_folders.LogDir);
         Directory.CreateDirectory(_folders.DataDir);
-        var path = Path.Combine(_folders.DataDir, $"diagnostics-{_time.GetLocalNow():yyyyMMdd-HHmmss}.zip");
+        // The time orders the bundles; the suffix gives exports within one second their own file.
+        var path = Path.Combine(_folders.DataDir, $"diagnostics-{_time.GetLocalNow():yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.zip");
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         foreach (var file in Directory.EnumerateFiles(_folders.LogDir))
         {

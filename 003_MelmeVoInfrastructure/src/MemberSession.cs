@@ -9,7 +9,8 @@ namespace MelmeVo.Infrastructure;
 /// The current member. The token and user name are kept in the secure store and the rest of the
 /// member in the business state, so a restart (or being offline) keeps the user signed in.
 /// Generation grows on every sign-in and sign-out, so callers can drop answers that belong to an
-/// earlier session.
+/// earlier session. ApiCodes.ForceLogout in reply to any call signs the member out, unless the
+/// token that request carried is no longer the signed-in one.
 /// </summary>
 public sealed class MemberSession : IMemberSession
 {
@@ -28,6 +29,7 @@ public sealed class MemberSession : IMemberSession
         _secure = secure;
         _store = store;
         _events = events;
+        if (api is ApiClient client) client.ForceLogoutReceived += OnForceLogoutReceived;
     }
 
     public MemberInfo? Current { get; private set; }
@@ -70,14 +72,9 @@ public sealed class MemberSession : IMemberSession
         if (!IsLoggedIn) return;
         var generation = Generation;
         var r = await _api.GetMemberInfoAsync(ct);
-        // A sign-in or sign-out during the request owns the session now.
+        // A sign-in or sign-out during the request (a forced logout among them) owns the session now.
         if (generation != Generation) return;
-        if (r.Code == ApiCodes.ForceLogout)
-        {
-            ForceLogout();
-            ForceLogoutRequested?.Invoke();
-        }
-        else if (r.IsSuccess && r.Data is { IsLoggedIn: true } member)
+        if (r.IsSuccess && r.Data is { IsLoggedIn: true } member)
         {
             Set(member);
         }
@@ -87,6 +84,13 @@ public sealed class MemberSession : IMemberSession
     {
         Interlocked.Increment(ref _generation);
         Set(null);
+    }
+
+    private void OnForceLogoutReceived(string? token)
+    {
+        if (string.IsNullOrEmpty(token) || token != Current?.Token) return;
+        ForceLogout();
+        ForceLogoutRequested?.Invoke();
     }
 
     private async Task<ResResult<MemberInfo>> SignInAsync(Task<ResResult<MemberInfo>> call)

@@ -6,7 +6,9 @@ namespace MelmeVo.Infrastructure;
 
 /// <summary>
 /// The timing rules' settings. Who the user is comes from the member session; the countdown,
-/// reward and recommendation values are kept in the business state, so they survive a restart.
+/// reward and recommendation values are kept in the business state, so they survive a restart,
+/// under the signed-in user name (a guest has its own set), so accounts sharing a device each
+/// keep their own.
 /// </summary>
 public sealed class SettingsRepository : ISettingsRepository, IRecommendationStore
 {
@@ -54,7 +56,9 @@ public sealed class SettingsRepository : ISettingsRepository, IRecommendationSto
     }
 
     private long Get(string key)
-        => long.TryParse(_store.Read(key), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : 0;
+        => long.TryParse(_store.Read(Scoped(key)), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v) ? v : 0;
 
-    private void Put(string key, long value) => _store.Write(key, value.ToString(CultureInfo.InvariantCulture));
+    private void Put(string key, long value) => _store.Write(Scoped(key), value.ToString(CultureInfo.InvariantCulture));
+
+    private string Scoped(string key) => $"{UserName}:{key}";
 }

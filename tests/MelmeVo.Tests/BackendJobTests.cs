@@ -99,19 +99,24 @@ public sealed class BackendJobTests : IDisposable
     }
 
     [Fact]
-    public async Task RefreshPicksUpTheLevelAndForcesLogoutWhenSignedInElsewhere()
+    public async Task RefreshPicksUpTheLevelAndAnyCallForcesLogoutWhenSignedInElsewhere()
     {
         var member = await _client.SignUpAsync(_backend);
         _backend.State.Upgrade(member.Username!, (int)MemberLevel.Svip, 30);
         await _session.RefreshAsync();
         Assert.Equal(MemberLevel.Svip, _session.Current?.Level);
+        var share = _client.Get<IShareRepository>();
+        Assert.True((await share.GetShareAsync()).IsSuccess);
 
         using var other = new Client(_backend.BaseUrl);
         Assert.True((await other.Get<IMemberSession>().LoginAsync(member.Username!, "secret1")).IsSuccess);
-        var forced = false;
-        _session.ForceLogoutRequested += () => forced = true;
-        await _session.RefreshAsync();
-        Assert.True(forced);
+        var forced = 0;
+        _session.ForceLogoutRequested += () => forced++;
+        // A refusal is returned as it came, not as the cached copy.
+        var refused = await share.GetShareAsync(forceRefresh: true);
+        Assert.Equal(ApiCodes.ForceLogout, refused.Code);
+        Assert.Null(refused.Data);
+        Assert.Equal(1, forced);
         Assert.Null(_session.Current);
     }
 
@@ -164,16 +169,37 @@ public sealed class BackendJobTests : IDisposable
     }
 
     [Fact]
-    public async Task DailyRewardIsGrantedOnceADay()
+    public async Task DailyRewardIsGrantedOnceADayToEachAccountOnADevice()
     {
-        await _client.SignUpAsync(_backend);
+        var first = await _client.SignUpAsync(_backend);
         var state = _client.Get<TimeStateService>();
-        var reward = await _api.ClaimDailyRewardAsync();
-        _client.Get<HomeTimeCoordinator>().ApplyDailyReward(state.CurrentDay(), long.Parse(reward.Data!.Interval!));
+        var home = _client.Get<HomeTimeCoordinator>();
+        var settings = _client.Get<ISettingsRepository>();
+        async Task ClaimAndStartAsync()
+        {
+            Assert.Equal(DailyRewardGate.CanClaim, home.DecideDailyReward());
+            var reward = await _api.ClaimDailyRewardAsync();
+            home.ApplyDailyReward(state.CurrentDay(), long.Parse(reward.Data!.Interval!));
+            Assert.Equal(1800, state.GetTodayFreeTime(state.CurrentDay()));
+            Assert.Equal(ConnectAction.StartWithLock, home.DecideConnect(true, false));
+            home.SetLocalEndTime(state.CurrentDay());
+        }
 
-        Assert.Equal(1800, state.GetTodayFreeTime(state.CurrentDay()));
-        Assert.Equal(ConnectAction.StartWithLock, _client.Get<HomeTimeCoordinator>().DecideConnect(true, false));
+        await ClaimAndStartAsync();
+        var firstEnd = settings.LocalEndTime;
+        Assert.Equal(DailyRewardGate.AlreadyClaimedToday, home.DecideDailyReward());
         Assert.False((await _api.ClaimDailyRewardAsync()).IsSuccess);
+
+        await _session.LogoutAsync();
+        _client.Time.Advance(TimeSpan.FromMinutes(1));
+        await _client.SignUpAsync(_backend);
+        await ClaimAndStartAsync();
+        Assert.NotEqual(firstEnd, settings.LocalEndTime);
+
+        await _session.LogoutAsync();
+        Assert.True((await _session.LoginAsync(first.Username!, "secret1")).IsSuccess);
+        Assert.Equal(firstEnd, settings.LocalEndTime);
+        Assert.Equal(DailyRewardGate.AlreadyClaimedToday, home.DecideDailyReward());
     }
 
     [Fact]

@@ -99,10 +99,16 @@ public sealed class ConnectionTests
         {
             open.Write("still being written"u8);
             open.Flush();
+            // The fake clock stands still, so both exports fall within one second.
+            var first = await client.Get<IDiagnostics>().ExportDiagnosticBundleAsync();
             var path = await client.Get<IDiagnostics>().ExportDiagnosticBundleAsync();
-            using var zip = ZipFile.OpenRead(path);
-            using var reader = new StreamReader(zip.GetEntry("app-1.log")!.Open());
-            Assert.Equal("still being written", reader.ReadToEnd());
+            Assert.NotEqual(first, path);
+            foreach (var bundle in new[] { first, path })
+            {
+                using var zip = ZipFile.OpenRead(bundle);
+                using var reader = new StreamReader(zip.GetEntry("app-1.log")!.Open());
+                Assert.Equal("still being written", reader.ReadToEnd());
+            }
         }
     }
 }
