@@ -61,10 +61,17 @@ public sealed class MemberSession : IMemberSession
     public Task<ResResult<MemberInfo>> RegisterAsync(string account, string password, string inviteCode, CancellationToken ct = default)
         => SignInAsync(_api.RegisterAsync(account, password, inviteCode, ct));
 
-    public Task LogoutAsync(CancellationToken ct = default)
+    public async Task LogoutAsync(CancellationToken ct = default)
     {
+        // The request takes the signed-in token from the secure store as it is built, so it starts
+        // before the session is cleared; its answer, whatever it is, changes nothing here.
+        var remote = _api.LogoutAsync(ct);
         ForceLogout();
-        return Task.CompletedTask;
+        try
+        {
+            await remote;
+        }
+        catch (OperationCanceledException) { }
     }
 
     public async Task RefreshAsync(CancellationToken ct = default)

@@ -28,6 +28,7 @@ public static class BackendServer
         app.MapPost("/api/member/login-otp", (OtpLoginBody b) => state.LoginByOtp(b.Phone, b.Code));
         app.MapPost("/api/member/password", (HttpRequest r, PasswordBody b) => state.ChangePassword(Token(r), b.OldPassword, b.NewPassword, b.ConfirmPassword));
         app.MapPost("/api/member/delete", (HttpRequest r, DeleteBody b) => state.DeleteAccount(Token(r), b.Password));
+        app.MapPost("/api/member/logout", (HttpRequest r) => state.Logout(Token(r)));
         app.MapGet("/api/member/info", (HttpRequest r) => state.MemberInfo(Token(r)));
         app.MapGet("/api/member/share", (HttpRequest r, string? lang) => state.Share(Token(r), lang, Origin(r)));
         app.MapPost("/api/reward/daily", (HttpRequest r) => state.ClaimDailyReward(Token(r)));

@@ -111,6 +111,16 @@ public sealed class BackendState
         }
     }
 
+    public Reply Logout(string? token)
+    {
+        lock (_gate)
+        {
+            if (Authenticate(token, out _) is { } denied) return denied;
+            _tokens.Remove(token!);
+            return new(Ok, null);
+        }
+    }
+
     public Reply MemberInfo(string? token)
     {
         lock (_gate) return Authenticate(token, out var a) ?? new(Ok, null, Member(a, token!));

@@ -1,6 +1,7 @@
 using MelmeVo.Core.Abstractions;
 using MelmeVo.Core.Models;
 using MelmeVo.Core.Timing;
+using MelmeVo.Infrastructure;
 
 namespace MelmeVo.Tests;
 
@@ -80,15 +81,22 @@ public sealed class BackendJobTests : IDisposable
         var member = await _client.SignUpAsync(_backend);
         Assert.False((await _api.DeleteAccountAsync("wrong1")).IsSuccess);
         Assert.True((await _api.DeleteAccountAsync("secret1")).IsSuccess);
+        // DeleteAccountViewModel signs out next; the backend has already dropped the token.
+        var forced = 0;
+        _session.ForceLogoutRequested += () => forced++;
+        await _session.LogoutAsync();
+        Assert.Equal(0, forced);
         Assert.False((await _session.LoginAsync(member.Username!, "secret1")).IsSuccess);
     }
 
     [Fact]
     public async Task LogoutClearsTheSessionAndStartsANewGeneration()
     {
-        await _client.SignUpAsync(_backend);
+        var member = await _client.SignUpAsync(_backend);
         var changes = new List<MemberInfo?>();
         _session.Changed += changes.Add;
+        var forced = 0;
+        _session.ForceLogoutRequested += () => forced++;
         await _session.LogoutAsync();
 
         Assert.False(_session.IsLoggedIn);
@@ -96,6 +104,10 @@ public sealed class BackendJobTests : IDisposable
         Assert.Equal(2, _session.Generation);
         Assert.Equal(ApiCodes.Ok, (await _api.GetLineListAsync()).Code);
         Assert.NotEqual(ApiCodes.Ok, (await _api.GetMemberInfoAsync()).Code);
+        // The backend no longer takes the token the session held.
+        _client.Get<ISecureStore>().Set(MemberSession.TokenKey, member.Token!);
+        Assert.Equal(ApiCodes.ForceLogout, (await _api.GetMemberInfoAsync()).Code);
+        Assert.Equal(0, forced);
     }
 
     [Fact]

@@ -13,6 +13,7 @@ public interface IApiClient
     Task<ResResult<MemberInfo>> RegisterAsync(string account, string password, string inviteCode, CancellationToken ct = default);
     Task<ResResult> ChangePasswordAsync(string oldPassword, string newPassword, string confirmPassword, CancellationToken ct = default);
     Task<ResResult> DeleteAccountAsync(string password, CancellationToken ct = default);
+    Task<ResResult> LogoutAsync(CancellationToken ct = default);
     /// <summary>
     /// Send an OTP to this mobile before calling LoginByOtpAsync with the code received.
     /// </summary>
