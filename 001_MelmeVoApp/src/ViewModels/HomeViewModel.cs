@@ -123,12 +123,16 @@ public partial class HomeViewModel : ObservableObject
         Tick();
 
         // Cold start with an already-elapsed budget while connected:
-        // disconnect once instead of letting the countdown draw a negative duration.
+        // disconnect once instead of letting the countdown draw a negative duration. Tick has
+        // usually started that disconnect already; the one-shot guard keeps it to one.
         if (State == ConnectionState.Connected)
         {
             _timeState.ComputeDisplay(true, out var expired);
-            if (expired)
-                _ = _conn.DisconnectAsync();
+            if (expired && !_autoDisconnectRequested)
+            {
+                _autoDisconnectRequested = true;
+                _ = AutoDisconnectAsync();
+            }
         }
     }
 

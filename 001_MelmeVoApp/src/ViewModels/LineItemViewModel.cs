@@ -53,8 +53,10 @@ public partial class LineItemViewModel : ObservableObject
         {
             // A missing pack resource can throw instead of returning null, so any exception is
             // treated as "not present" and the caller falls back to flag_0.
-            return Application.GetResourceStream(
-                new System.Uri("pack://application:,,," + resourcePath, System.UriKind.Absolute)) != null;
+            var info = Application.GetResourceStream(
+                new System.Uri("pack://application:,,," + resourcePath, System.UriKind.Absolute));
+            info?.Stream.Dispose();
+            return info != null;
         }
         catch
         {

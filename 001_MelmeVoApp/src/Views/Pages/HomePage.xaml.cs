@@ -80,8 +80,8 @@ public partial class HomePage : UserControl
     {
         _vm.ViewStateChanged += OnConnectionStateChanged;
         _vm.StartCountdown();
-        // The state may have changed while the page was unloaded; this catches up on Connected and
-        // Connecting.
+        // The state may have changed while the page was unloaded; this catches up on every state
+        // but Error, which leaves the visuals as they are.
         SyncAnimation(_vm.State);
         SetModeVisual(_vm.IsGlobalMode);
     }
@@ -190,14 +190,19 @@ public partial class HomePage : UserControl
 
     private void SyncAnimation(ConnectionState state)
     {
-        // The version check keeps a page that already shows the on set from reloading every image.
-        if (state == ConnectionState.Connected && _imageVersion != 1)
+        // The version check keeps a page that already shows the on or off set from reloading every
+        // image. Connecting also leaves version 1 behind, so the connecting layer tells that apart.
+        if (state == ConnectionState.Connected && (_imageVersion != 1 || ImageContainer.Children.Contains(_images[9])))
         {
             FinishConnectingAnimation();
         }
         else if (state == ConnectionState.Connecting)
         {
             StartConnectingAnimation();
+        }
+        else if (state is ConnectionState.Disconnected or ConnectionState.Disconnecting && _imageVersion != 0)
+        {
+            DisconnectedAnimation();
         }
     }
 
