@@ -134,7 +134,7 @@ public partial class ConnectionLoadingView
 			Rotation.ApplyAnimationClock(RotateTransform.AngleProperty, RotationClock);
 		}
 
-		// NF-A-G2 只對真值啟動 sweep；設定值為準，不讀 client window（F-E-4 契約）。
+		// 只對真值啟動 sweep；設定值為準，不讀 client window。
 		if(SweepClock != null || !UiMotionPreferences.ReadAnimationsEnabled())
 			return;
 
@@ -177,7 +177,7 @@ public partial class ConnectionLoadingView
 		if(e.PropertyName != nameof(SystemParameters.ClientAreaAnimation))
 			return;
 
-		Dispatcher.BeginInvoke(() => // F-E-1 opacity 允許；NF-A-G2 sweep 跟隨設定啟停。
+		Dispatcher.BeginInvoke(() => // opacity 允許；sweep 跟隨設定啟停。
 		{
 			if(!UiMotionPreferences.ReadAnimationsEnabled())
 				StopSweep();

@@ -5,7 +5,7 @@ using Microsoft.Win32.TaskScheduler;
 
 namespace MelmeVo.App.Services;
 
-/// <summary> 开机自启管理（FR-017 / UR-12），移植原 MFC CConfigRun（ConfigRun.cpp）逻辑：
+/// <summary> 开机自启管理：
 /// - 项目名 = "MelmeVoAutoRun_" + Md5(程序路径)
 /// - 管理员权限 → 写计划任务（Task Scheduler）
 /// - 普通用户 → 直接写注册表 HKCU\...\Run
@@ -22,7 +22,7 @@ public static class AutoStart
     /// </summary>
     private static string ItemName() => Brand + "_" + Md5(ExePath());
 
-    /// <summary>是否以管理员权限运行（决定自启方式，移植 IsAdministrator）。</summary>
+    /// <summary>是否以管理员权限运行（决定自启方式）。</summary>
     private static bool IsAdministrator()
     {
         try
@@ -34,7 +34,7 @@ public static class AutoStart
         catch { return false; }
     }
 
-    /// <summary>读取自启状态：任务计划 OR 注册表（移植 AutoRunIsSelected）。</summary>
+    /// <summary>读取自启状态：任务计划 OR 注册表。</summary>
     public static bool IsEnabled()
     {
         try
@@ -53,7 +53,7 @@ public static class AutoStart
         catch { return false; }
     }
 
-    /// <summary>设置状态（移植 AutoRunSelect）：开启时自动选择最佳方式。</summary>
+    /// <summary>设置状态：开启时自动选择最佳方式。</summary>
     public static void SetEnabled(bool enabled)
     {
         // Both methods are cleared first, so a change in privilege between runs never leaves both
@@ -67,7 +67,7 @@ public static class AutoStart
             SetRegistry();
     }
 
-    /// <summary>清除所有自启方式（移植 AutoRunClear）。</summary>
+    /// <summary>清除所有自启方式。</summary>
     private static void ClearAll()
     {
         try
@@ -86,7 +86,7 @@ public static class AutoStart
         catch { }
     }
 
-    /// <summary>管理员权限下使用 Task Scheduler（移植 AutoRunSetByScheduledTask）。</summary>
+    /// <summary>管理员权限下使用 Task Scheduler。</summary>
     private static void SetScheduledTask()
     {
         try
@@ -125,7 +125,7 @@ public static class AutoStart
         }
     }
 
-    /// <summary>普通用户权限下使用注册表 Run 键（移植 AutoRunSetByRegister）。</summary>
+    /// <summary>普通用户权限下使用注册表 Run 键。</summary>
     private static void SetRegistry()
     {
         try

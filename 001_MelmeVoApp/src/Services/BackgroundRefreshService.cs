@@ -5,7 +5,7 @@ using Microsoft.Extensions.Logging;
 
 namespace MelmeVo.App.Services;
 
-/// <summary> 后台定时刷新服务（IHostedService），移植 MFC CMelmeVoDlg::UpdateMemberAll() 的 5 分钟定时调度：
+/// <summary> 后台定时刷新服务（IHostedService），5 分钟定时调度：
 /// - 会员状态校验：每 5 分钟刷新会员会话
 /// - 最新配置信息：每 5 分钟强制刷新配置</summary>
 internal sealed class BackgroundRefreshService : IHostedService, IDisposable
@@ -47,8 +47,8 @@ internal sealed class BackgroundRefreshService : IHostedService, IDisposable
         return Task.CompletedTask;
     }
 
-    /// <summary>防御包装：Timer 回调里的异常若逃出，会让整个 IHostedService 崩溃。原 MFC 用
-    /// `catch (...) {}` 静默吞掉（staleness-04）。这里吞掉并记录所有 Exception。</summary>
+    /// <summary>防御包装：Timer 回调里的异常若逃出，会让整个 IHostedService 崩溃。
+    /// 这里吞掉并记录所有 Exception。</summary>
     private async Task SafeRun(Func<Task> action, string what)
     {
         try { await action(); }

@@ -5,9 +5,7 @@ using Microsoft.Extensions.Logging;
 namespace MelmeVo.App.Services;
 
 /// <summary>主动触发的目录缓存失效 + 后台重拉服务。结果只写缓存，**绝不弹 Toast**
-/// （调用场景：阶梯选择/光猫失效/购买后的无感刷新）。
-/// 参考软件 `#R/#P/#S` 的"强制失效 CValue 变 NULL"语义，移植到应用的缓存+事件总线
-/// 架构（001 FR-012 要求主动刷新路径"本质上就是失效缓存后触发的后台重拉"）。</summary>
+/// （调用场景：阶梯选择/光猫失效/购买后的无感刷新）。</summary>
 public sealed class CatalogRefreshService : ICatalogRefreshService
 {
     private readonly IAppBootstrap _bootstrap;

@@ -7,13 +7,13 @@ using Microsoft.Win32;
 namespace MelmeVo.App.Services;
 
 /// <summary> 监听系统时钟跳变（SystemEvents.TimeChanged：手动改对时/NTP/DST）。
-/// 收到时间变更后，任何倒计时/计费边界都标记为「待核实」（spec time-source edge 要求：
-/// 不直接使用本地计时器作为计费依据），并立刻后台重试联网核对。
-/// 开启连接时门控（Orchestrator/PrecheckService 的 EnforceSessionGateAsync）读取 IsSuspect：
+/// 收到时间变更后，任何倒计时/计费边界都标记为「待核实」
+/// （不直接使用本地计时器作为计费依据），并立刻后台重试联网核对。
+/// 开启连接时门控（HomeViewModel）读取 IsSuspect：
 /// 改时后从未核对成功前一律拒绝 VIP 连接（fail-closed），直到时间源可用。</summary>
 public sealed class ClockChangeMonitor : IDisposable
 {
-    /// <summary>每轮重试次数（spec: up to 3 attempts at 20s intervals）。</summary>
+    /// <summary>每轮重试次数。</summary>
     private const int VerifyAttempts = 3;
 
     /// <summary>重试间隔。</summary>
@@ -96,7 +96,7 @@ public sealed class ClockChangeMonitor : IDisposable
         return ok;
     }
 
-    /// <summary>时钟变更后的（再）核实循环（spec time-source：时间源不可用时最多 3 次、间隔 20s）。
+    /// <summary>时钟变更后的（再）核实循环（时间源不可用时最多 3 次、间隔 20s）。
     /// 同一时刻只运行一个循环。
     /// 三次全失败且当前已连接、又无会员身份 → 主动断开 + Toast（fail-closed）；
     /// 否则保持待核实（下次任意成功重新核对即清除）。</summary>

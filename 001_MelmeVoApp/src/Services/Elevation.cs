@@ -4,8 +4,8 @@ using System.Security.Principal;
 
 namespace MelmeVo.App.Services;
 
-/// <summary>管理员提权能力工具（纯 Windows API，不涉 UI/设置；代理修复路径 3.4 的
-/// <c>ProxyConflictRepairService</c> 调用）。通过当前 Windows 身份判断是否属于管理员角色。</summary>
+/// <summary>管理员提权能力工具（纯 Windows API，不涉 UI/设置）。
+/// 通过当前 Windows 身份判断是否属于管理员角色。</summary>
 public static class Elevation
 {
     /// <summary>当前进程是否以管理员角色运行。</summary>

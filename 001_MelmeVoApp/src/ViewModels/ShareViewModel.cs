@@ -21,8 +21,7 @@ public partial class ShareViewModel : ObservableObject
     private string _loadedLanguage;
 
     /// <summary>
-    /// Same contract as <see cref="ProfileViewModel.LoadAsync"/>: a returning call yields the
-    /// SAME task while one is in flight, so this page's refresh rides the initial fetch instead
+    /// A returning call yields the SAME task while one is in flight, so this page's refresh rides the initial fetch instead
     /// of spending the shared request budget a second time.
     /// </summary>
     private Task _loadTask;

@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging;
 
 namespace MelmeVo.App.ViewModels;
 
-/// <summary>主窗口"订阅"页（008 US3）：VIP/SVIP 产品列表 + 购买（升级为打开支付网址，UR-8）。</summary>
+/// <summary>主窗口"订阅"页：VIP/SVIP 产品列表 + 购买（升级为打开支付网址）。</summary>
 public partial class SubscriptionViewModel : ObservableObject
 {
     private readonly IProductRepository _products;
@@ -67,7 +67,7 @@ public partial class SubscriptionViewModel : ObservableObject
         return _catalog.Vip.Count + _catalog.Svip.Count;
     }
 
-    /// <summary>打开页面（FR-007）：缓存命中立即呈现，再后台校验；连续网络失败保留上一份成功产品列表（008 FR-012）。</summary>
+    /// <summary>打开页面：缓存命中立即呈现，再后台校验；连续网络失败保留上一份成功产品列表。</summary>
     public async Task LoadAsync()
     {
         if (_pageCancellation.IsCancellationRequested)
@@ -94,14 +94,14 @@ public partial class SubscriptionViewModel : ObservableObject
         }
     }
 
-    /// <summary>离开页面时取消飞行中的隐藏请求（SC-006）；订阅结果不缓存（UR-19）。</summary>
+    /// <summary>离开页面时取消飞行中的隐藏请求；订阅结果不缓存。</summary>
     public void Leave() => _pageCancellation.Cancel();
-    /// <summary>切换 VIP 优惠（对应参考软件「VIP优惠」按钮）。</summary>
+    /// <summary>切换 VIP 优惠。</summary>
     public void SwitchToVip() { IsVipSelected = true; IsSvipSelected = false; RefreshCards(); }
-    /// <summary>切换 SVIP 优惠（对应参考软件「SVIP优惠」按钮）。</summary>
+    /// <summary>切换 SVIP 优惠。</summary>
     public void SwitchToSvip() { IsVipSelected = false; IsSvipSelected = true; RefreshCards(); }
 
-    /// <summary>全局唯一选中产品卡（对应参考软件 x_tag_select），仅由方框按钮触发。</summary>
+    /// <summary>全局唯一选中产品卡，仅由方框按钮触发。</summary>
     public void Select(ProductCardViewModel card)
     {
         foreach (var c in ProductCards) c.IsSelected = (c == card);
@@ -207,7 +207,7 @@ public partial class SubscriptionViewModel : ObservableObject
             if (refreshMember)
                 await _session.RefreshAsync();
             // 刷新会员资料成功后，若已升级 VIP/SVIP，再刷新线路/产品/分享等路由门控。
-            // 会员资料失败（离线）则按 spec 保持当前门控，不触发目录刷新。
+            // 会员资料失败（离线）则保持当前门控，不触发目录刷新。
             var lvl = _session.Current?.Level ?? MemberLevel.Free;
             // The catalog is refreshed only for a paid level; at Free, offline or otherwise, the
             // current gating is kept.

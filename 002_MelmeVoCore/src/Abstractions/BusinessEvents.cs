@@ -3,10 +3,10 @@ using MelmeVo.Core.Models;
 
 namespace MelmeVo.Core.Abstractions
 {
-    /// <summary>Core→UI 业务事件（05 §6.1）。领域层传值，UI 只做展示。</summary>
+    /// <summary>Core→UI 业务事件。领域层传值，UI 只做展示。</summary>
     public sealed class BusinessEvents
     {
-        /// <summary>推广页配置变化（00 提案一）：Core 转译 SystemConf.Promotion.PanelModel。</summary>
+        /// <summary>推广页配置变化：Core 转译 SystemConf.Promotion.PanelModel。</summary>
         public event Action<int>? PromotionConfigured;
 
         /// <summary>会员刷新提交事件。数据接受方和 UI 都不依赖调用路径。</summary>

@@ -6,17 +6,17 @@ using MelmeVo.Core.Models;
 namespace MelmeVo.Core.Abstractions
 {
     /// <summary>
-    /// 全系统当前会员的唯一来源（ADR-002；对齐 TS OnMemberSwitch 协作模型）。
+    /// 全系统当前会员的唯一来源。
     ///
     /// 写操作：返回**结果对象本身**（ResResult / bool）——禁止在会话层抛异常
     /// （FlowException 仅授权用于阻断型流程入口）。
     /// 线程模型：所有可 await 的变更方法必须通过 IDispatcher 在主上下文串行执行并自我限定；
     /// 参数传值，禁止 out/ref；禁止事件回调反向 await；订阅者禁止在回调内 Dispose 自身订阅；
-    /// 禁止在事件回调上下文执行 FlowException 可终止的入口流程（见 05 §6.1）。
+    /// 禁止在事件回调上下文执行 FlowException 可终止的入口流程。
     /// </summary>
     public interface IMemberSession
     {
-        /// <summary>只读快照（可为 null；离线快照仍算在线——对齐 TS 永久离线语义）。真值来自 Core 落盘。</summary>
+        /// <summary>只读快照（可为 null；离线快照仍算在线）。真值来自 Core 落盘。</summary>
         MemberInfo? Current { get; }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace MelmeVo.Core.Abstractions
         /// <summary>会员变化，参数为新值（登出时为 null）；UI 只刷新。</summary>
         event Action<MemberInfo?> Changed;
 
-        /// <summary>需要强制重登（UA 失效 code=3/4）。旧 handler-list → 多播事件（05 §6.2）。</summary>
+        /// <summary>需要强制重登（UA 失效 code=3/4）。旧 handler-list → 多播事件。</summary>
         event Action ForceLogoutRequested;
 
         /// <summary>端口实例内的会员会话代际；端口替换即切断。</summary>
@@ -48,7 +48,7 @@ namespace MelmeVo.Core.Abstractions
         Task<ResResult<MemberInfo>> LoginByOtpAsync(string phone, string otpCode, CancellationToken ct = default);
         Task<ResResult<MemberInfo>> RegisterAsync(string account, string password, string inviteCode, CancellationToken ct = default);
 
-        /// <summary>行为复刻 TS doLogout：走远程 logout + 本地先清空 + 发 Changed(null)。绝不抛出。</summary>
+        /// <summary>走远程 logout + 本地先清空 + 发 Changed(null)。绝不抛出。</summary>
         Task LogoutAsync(CancellationToken ct = default);
 
         /// <summary>

@@ -2,27 +2,26 @@ using System;
 
 namespace MelmeVo.Core.Caching
 {
-    /// <summary>T4: 缓存 key（TS cache.ts CacheKeys + 构造器）</summary>
+    /// <summary>缓存 key</summary>
     public static class CacheKeys
     {
-        public const string Member = "member:info";          // TS CACHE_KEYS.MEMBER
-        public const string SystemConf = "system:conf";       // TS CACHE_KEYS.CONF
-        public const string LineList = "line:list";           // TS CACHE_KEYS.LINE
-        public const string ProductList = "product:list";     // TS CACHE_KEYS.PRODUCT
-        public const string ShareInfo = "share:info";         // TS CACHE_KEYS.SHARE
-        public const string RewardDaily = "reward:daily";     // TS CACHE_KEYS.REWARD_DAILY
+        public const string Member = "member:info";
+        public const string SystemConf = "system:conf";
+        public const string LineList = "line:list";
+        public const string ProductList = "product:list";
+        public const string ShareInfo = "share:info";
+        public const string RewardDaily = "reward:daily";
 
-        // —— 对齐 TS client/src/api/index.ts 实链（spec.md §10 P3b）——
         /// <summary>多语言分享缓存 key = share:info:&lt;lang&gt;（ShareInfoCacheKey）</summary>
         public static string ShareInfoForLanguage(string language) => $"share:info:{language}";
-        /// <summary>离线模式线路缓存 key（textinfo 的 selected_line）</summary>
+        /// <summary>离线模式线路缓存 key</summary>
         public const string SelectedLine = "selected_line";
-        /// <summary>唯一设备号缓存 key（textinfo 的 UNIQUE_ID_KEY）</summary>
+        /// <summary>唯一设备号缓存 key</summary>
         public const string UniqueId = "app:unique_id";
-        /// <summary>在线仓域名缓存 key（对齐 TS domain.ts）</summary>
+        /// <summary>在线仓域名缓存 key</summary>
         public const string OnlineDomain = "app:online_domain";
 
-        /// <summary>(ttl, stale) TTL 表（TS cache.ts）：member 60/300、conf 60/600、</summary>
+        /// <summary>(ttl, stale) TTL 表：member 60/300、conf 60/600、</summary>
         /// <summary>line 30/300、product 300/1800、reward 30/300、share 60/600（share:info* 同 60/600）</summary>
         public static (TimeSpan Ttl, TimeSpan Stale) Ttl(string key) => key switch
         {

@@ -2,7 +2,7 @@ using System;
 
 namespace MelmeVo.Core.Common
 {
-    /// <summary>与时间相关的常量（对齐 TS the upstream 逻辑；毫秒改为**秒**，因 C 的 time 字段是秒）</summary>
+    /// <summary>与时间相关的常量（单位为**秒**）</summary>
     public static class AppConst
     {
         /// <summary>

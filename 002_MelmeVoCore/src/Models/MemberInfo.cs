@@ -17,6 +17,6 @@ namespace MelmeVo.Core.Models
         /// Only the token counts here, so a cached snapshot that still holds a token reports as
         /// logged in even when offline.
         /// </summary>
-        public bool IsLoggedIn => !string.IsNullOrWhiteSpace(Token); // 离线快照仍在线(§6.4)
+        public bool IsLoggedIn => !string.IsNullOrWhiteSpace(Token); // 离线快照仍在线
     }
 }

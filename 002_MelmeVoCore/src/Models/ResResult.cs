@@ -3,7 +3,7 @@ using System.Threading;
 namespace MelmeVo.Core.Models
 {
     /// <summary>
-    /// API 响应封装（对应 oldcode.md §1.1 resp 响应结构；TS the upstream api/index.ts ResResult）
+    /// API 响应封装
     /// </summary>
     public class ResResult<T>
     {
@@ -17,7 +17,7 @@ namespace MelmeVo.Core.Models
         /// <summary>远程响应在客户端的接收序号。不是端口实例代际，也不是协议字段。</summary>
         public long RequestSequence { get; set; }
 
-        /// <summary>code == 200 表示业务成功（more.txt §1.3）</summary>
+        /// <summary>code == 200 表示业务成功</summary>
         public bool IsSuccess => Code == 200;
     }
 

@@ -1,8 +1,8 @@
 namespace MelmeVo.Core.Models
 {
     /// <summary>
-    /// 会员倒计时的语义化三态（spec.md §4.2；TS 将毫秒改为**秒**——C 的 time 字段本就是秒）。
-    /// Message 是 **i18n 键**（如 "m000056"），由 UI 层查表渲染（spec.md §17.1 项 1），
+    /// 会员倒计时的语义化三态（单位为**秒**）。
+    /// Message 是 **i18n 键**（如 "m000056"），由 UI 层查表渲染，
     /// 决定性逻辑（Mode）与语言无关，保持本层可单测。
     /// </summary>
     /// <param name="Mode">三态决策</param>
