@@ -14,7 +14,7 @@ public static class ContentFadeAssist
 			"Selection",
 			typeof(object),
 			typeof(ContentFadeAssist),
-			new PropertyMetadata((object)null, OnSelectionChanged));
+			new PropertyMetadata(null, OnSelectionChanged));
 
 	public static readonly DependencyProperty AnimationsEnabledProperty =
 		DependencyProperty.RegisterAttached(

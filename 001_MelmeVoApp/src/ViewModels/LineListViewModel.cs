@@ -155,7 +155,7 @@ public partial class LineListViewModel : ObservableObject
         if (!_session.IsLoggedIn)
         {
             // Offer a jump to login.
-            if (ConfirmDialog(Loc.S("line_login_required"), Loc.S(("common_tip")), Loc.S(("dialog_login")), Loc.S("common_cancel")))
+            if (ConfirmDialog(Loc.S("line_login_required"), Loc.S("common_tip"), Loc.S("dialog_login"), Loc.S("common_cancel")))
             {
                 _nav.NavigateTo("login");
             }
@@ -165,11 +165,11 @@ public partial class LineListViewModel : ObservableObject
 
         if (!string.IsNullOrWhiteSpace(item.Tips))
         {
-            ShowDialog(item.Tips, Loc.S(("common_tip")), Loc.S(("dialog_got_it")));
+            ShowDialog(item.Tips, Loc.S("common_tip"), Loc.S("dialog_got_it"));
             return;
         }
 
-        if (!ConfirmDialog(string.Format(CultureInfo.CurrentCulture, Loc.S(("line_select_confirm_fmt")), item.Name), Loc.S(("common_tip")), Loc.S(("dialog_switch")), Loc.S("common_cancel")))
+        if (!ConfirmDialog(string.Format(CultureInfo.CurrentCulture, Loc.S("line_select_confirm_fmt"), item.Name), Loc.S("common_tip"), Loc.S("dialog_switch"), Loc.S("common_cancel")))
         {
             return;
         }
@@ -248,14 +248,14 @@ public partial class LineListViewModel : ObservableObject
         {
             if (!connected)
             {
-                ShowDialog(error ?? Loc.S("line_select_failed"), Loc.S(("common_tip")), null);
+                ShowDialog(error ?? Loc.S("line_select_failed"), Loc.S("common_tip"), null);
                 return;
             }
 
             // Persisted only after a successful connect, so a failed switch never overwrites the
             // stored pick.
             _selected.Set(item.Id, item.Name, item.IconId, tier);
-            _notice.Show(string.Format(CultureInfo.CurrentCulture, Loc.S(("line_select_success")), item.Name));
+            _notice.Show(string.Format(CultureInfo.CurrentCulture, Loc.S("line_select_success"), item.Name));
         }
         finally
         {

@@ -160,7 +160,7 @@ public partial class ShareViewModel : ObservableObject
             RecommNumText = num.ToString(System.Globalization.CultureInfo.InvariantCulture);
             // Negative values clamp to 0. For example, 5400 seconds gives 1.5, 3600 gives 1 and
             // 5430 gives 1.5, because "0.#" keeps at most one decimal.
-            RecommHoursText = ((decimal)Math.Max(0, _settings.RecommendTime) / 3600m)
+            RecommHoursText = (Math.Max(0, _settings.RecommendTime) / 3600m)
                 .ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
         }
 

@@ -19,7 +19,7 @@ public partial class SubscriptionViewModel : ObservableObject
     private readonly INavigationService _nav;
     private readonly INoticeService _notice;
     private readonly ICatalogRefreshService _catalogRefresh;
-    private MelmeVo.Core.Models.ProductCatalog? _catalog;
+    private ProductCatalog? _catalog;
     private readonly ReferralPromotionService? _referrals;
     private readonly IPurchaseInteraction _interaction;
     /// <summary>
@@ -60,7 +60,7 @@ public partial class SubscriptionViewModel : ObservableObject
         _catalog = r.Data;
         // Stale data is still rendered below; the notice only tells the user the latest fetch
         // failed.
-        if (r.Source == Core.Models.CacheValueSource.StaleFallback)
+        if (r.Source == CacheValueSource.StaleFallback)
             _notice.Show(Loc.S("subscription_load_failed"));
         RefreshCards();
         // Counts both tiers whichever tab is shown, e.g. 3 VIP + 2 SVIP returns 5.
@@ -107,8 +107,8 @@ public partial class SubscriptionViewModel : ObservableObject
         foreach (var c in ProductCards) c.IsSelected = (c == card);
     }
 
-    [ObservablePropertyAttribute] private bool _isVipSelected = true;
-    [ObservablePropertyAttribute] private bool _isSvipSelected;
+    [ObservableProperty] private bool _isVipSelected = true;
+    [ObservableProperty] private bool _isSvipSelected;
 
     [RelayCommand]
     private async Task Purchase()

@@ -15,6 +15,6 @@ namespace MelmeVo.Core.Common
         /// Set equal to ServerTimeGapThresholdSec, so a single refresh lands before the gap limit
         /// is reached.
         /// </summary>
-        public static readonly TimeSpan ConfRefreshInterval = TimeSpan.FromSeconds(120); // 每 120 秒刷新一次
+        public static readonly TimeSpan ConfRefreshInterval = TimeSpan.FromSeconds(ServerTimeGapThresholdSec); // 每 120 秒刷新一次
     }
 }

@@ -1,4 +1,5 @@
 using System.Threading;
+using MelmeVo.Core.Abstractions;
 
 namespace MelmeVo.Core.Models
 {
@@ -18,7 +19,7 @@ namespace MelmeVo.Core.Models
         public long RequestSequence { get; set; }
 
         /// <summary>code == 200 表示业务成功</summary>
-        public bool IsSuccess => Code == 200;
+        public bool IsSuccess => Code == ApiCodes.Ok;
     }
 
     /// <summary>无数据泛型响应</summary>

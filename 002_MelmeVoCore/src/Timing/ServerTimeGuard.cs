@@ -1,3 +1,5 @@
+using MelmeVo.Core.Common;
+
 namespace MelmeVo.Core.Timing;
 
 /// <summary>本地时间与服务器时间差超过 120s 视为过大。</summary>
@@ -9,5 +11,5 @@ public sealed class ServerTimeGuard
     /// <summary>
     /// Exactly 120 seconds of drift is still accepted.
     /// </summary>
-    public bool IsGapTooLarge(long serverUnixSec) => TimeGapSeconds(serverUnixSec) > 120;
+    public bool IsGapTooLarge(long serverUnixSec) => TimeGapSeconds(serverUnixSec) > AppConst.ServerTimeGapThresholdSec;
 }

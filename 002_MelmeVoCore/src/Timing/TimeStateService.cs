@@ -1,5 +1,6 @@
 using System.Globalization;
 using MelmeVo.Core.Abstractions;
+using MelmeVo.Core.Common;
 using MelmeVo.Core.Models;
 
 namespace MelmeVo.Core.Timing;
@@ -87,7 +88,7 @@ public sealed class TimeStateService
         {
             var remain = _repo.MemberEndTime - Now();
             // Within a day of expiry a member sees a countdown instead of a date.
-            if (remain <= 86400) return TimeDisplay.Count(remain); // 差值≤86400 看作倒计时
+            if (remain <= AppConst.MemberDateThresholdSec) return TimeDisplay.Count(remain); // 差值≤86400 看作倒计时
             return TimeDisplay.Date(_repo.MemberEndTime);
         }
         var local = _repo.LocalEndTime - Now();
