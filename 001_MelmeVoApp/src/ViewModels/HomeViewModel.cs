@@ -94,7 +94,7 @@ public partial class HomeViewModel : ObservableObject
         _clockMonitor = clockMonitor;
         _clockGuard = clockGuard;
         _logger = logger;
-            _referrals = referrals;
+        _referrals = referrals;
         _recommendations = recommendations;
         // A DispatcherTimer raises Tick on the dispatcher of the thread that created it, so Tick
         // runs on the UI thread.
@@ -477,11 +477,11 @@ public partial class HomeViewModel : ObservableObject
         }
 
         // The same value feeds both the usability check and the apply, so both see one moment.
-        long wall = _timeState.CurrentDay();
+        long day = _timeState.CurrentDay();
         // Checked BEFORE ApplyDailyReward so the prompt text can tell the user
         // whether they can connect immediately.
-        bool canUseNow = _timeState.IsCountdownTime(wall);
-        _coord.ApplyDailyReward(wall, intervalSec);
+        bool canUseNow = _timeState.IsCountdownTime(day);
+        _coord.ApplyDailyReward(day, intervalSec);
         // Ticks so the countdown shows the granted time before any dialog blocks.
         Tick();
 
@@ -500,10 +500,10 @@ public partial class HomeViewModel : ObservableObject
 
         // Prompt text depends on whether the freshly granted time is
         // immediately usable at this moment.
-        string inText = canUseNow ? "reward_got_use_now" : "reward_got";
+        string promptKey = canUseNow ? "reward_got_use_now" : "reward_got";
         // The cancel label matches the prompt: plain cancel when usable now, "later" otherwise.
         string noText = canUseNow ? Loc.S("common_cancel") : Loc.S("upgrade_later");
-        var choice = AppDialog.Confirm(string.Format(CultureInfo.CurrentCulture, Loc.S(inText), FormatDuration(intervalSec)), Loc.S("common_tip"), Loc.S("dialog_use_now"), noText);
+        var choice = AppDialog.Confirm(string.Format(CultureInfo.CurrentCulture, Loc.S(promptKey), FormatDuration(intervalSec)), Loc.S("common_tip"), Loc.S("dialog_use_now"), noText);
         if (choice)
             await ToggleConnectCoreAsync();
     }
@@ -574,10 +574,10 @@ public partial class HomeViewModel : ObservableObject
 
     private static void Dispatch(Action action)
     {
-        var dispatcher = Application.Current;
+        var app = Application.Current;
         // With no Application (for example during shutdown or outside WPF) the action runs inline.
         // Invoke is synchronous, so the calling thread waits for the UI thread.
-        if (dispatcher is null || dispatcher.Dispatcher.CheckAccess()) action();
-        else dispatcher.Dispatcher.Invoke(action);
+        if (app is null || app.Dispatcher.CheckAccess()) action();
+        else app.Dispatcher.Invoke(action);
     }
 }

@@ -213,7 +213,7 @@ public partial class MainWindow : Window
     private static string TrayTooltip(ConnectionState s)
     {
         // Any state not listed, including Disconnected, uses the disconnected text.
-        var s_ = s switch
+        var status = s switch
         {
             ConnectionState.Connected     => MelmeVo.App.Localization.Loc.S("home_status_connected"),
             ConnectionState.Connecting    => MelmeVo.App.Localization.Loc.S("home_status_connecting"),
@@ -222,7 +222,7 @@ public partial class MainWindow : Window
             _                             => MelmeVo.App.Localization.Loc.S("home_status_disconnected"),
         };
         // For Connected this gives "MelmeVo — " followed by the localized connected text.
-        return $"MelmeVo — {s_}";
+        return $"MelmeVo — {status}";
     }
 
     /// <summary>语言切到时更新托盘菜单文本 + 当前 tooltip 的连接状态词。</summary>

@@ -45,18 +45,18 @@ public sealed class RecommendationStateCoordinator
                     // The entitlement is rebuilt only when the interval actually changes.
                     var oldRec = _store.Recommendation.Seconds; if (oldRec != seconds)
                     {
-                        var localNow = _time.GetUtcNow(); var now = localNow.ToUnixTimeSeconds(); var day = long.Parse(TimeZoneInfo.ConvertTime(localNow, _time.LocalTimeZone).ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture), System.Globalization.CultureInfo.InvariantCulture);
-                        var reward = Math.Max(0, _settings.GetTodayReward(day)); var used = Math.Max(0, _settings.GetTodayUsed(day)); var remote = _settings.LocalEndTime;
+                        var utcNow = _time.GetUtcNow(); var now = utcNow.ToUnixTimeSeconds(); var day = long.Parse(TimeZoneInfo.ConvertTime(utcNow, _time.LocalTimeZone).ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture), System.Globalization.CultureInfo.InvariantCulture);
+                        var reward = Math.Max(0, _settings.GetTodayReward(day)); var used = Math.Max(0, _settings.GetTodayUsed(day)); var end = _settings.LocalEndTime;
                         // The added time is the increase capped by what is still left today, e.g.
                         // 1800 to 3600 with reward 0 and used 3000 gives min(1800, 600) = 600.
                         var delta = Math.Min(Math.Max(0, seconds - oldRec), Math.Max(0, Add(seconds, reward) - used));
                         var vip = _settings.Level is MemberLevel.Vip or MemberLevel.Svip && _settings.MemberEndTime >= now;
                         // Only a running free countdown is extended; an unused day or a valid
                         // member keeps its values.
-                        if (used != 0 && remote > now && !vip) { used = Add(used, delta); remote = Add(remote, delta); }
+                        if (used != 0 && end > now && !vip) { used = Add(used, delta); end = Add(end, delta); }
                         // Kept pending until the commit succeeds, so a failed commit is retried on
                         // the next Apply or Recover.
-                        _pendingEntitlement = new(seconds, day, reward, used, remote, _settings.DailyRefreshTime);
+                        _pendingEntitlement = new(seconds, day, reward, used, end, _settings.DailyRefreshTime);
                         _store.CommitEntitlement(_pendingEntitlement); _pendingEntitlement = null; if (publishIncrease && seconds > oldRec) Increased?.Invoke(seconds);
                     }
                     _pendingDesiredSeconds = null;
