@@ -29,7 +29,7 @@ public partial class PromotionDialog : Window
 		Adapt(e.NewSize.Width, e.NewSize.Height);
 	}
 
-	// 正方否決 D1: 寬高任一邊框都不得裁到 PNG 四邊貼齊的廣告內容。
+	// 寬高任一邊框都不得裁到 PNG 四邊貼齊的廣告內容。
 	void Adapt(double width, double height)
 	{
 		// Returns when the named elements do not exist yet.
@@ -67,7 +67,7 @@ public partial class PromotionDialog : Window
 		Finish(false);
 	}
 
-	// IsCancel 對透明按鈕不可靠；Escape 亦移交 callback 以保留 ATTEND 語意。
+	// IsCancel 對透明按鈕不可靠；Escape 亦移交 callback。
 	void OnPreviewKeyDown(object sender, KeyEventArgs e)
 	{
 		if(e.Key != Key.Escape)

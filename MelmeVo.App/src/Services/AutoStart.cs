@@ -27,9 +27,9 @@ public static class AutoStart
     {
         try
         {
-            using var wi = System.Security.Principal.WindowsIdentity.GetCurrent();
-            var wp = new System.Security.Principal.WindowsPrincipal(wi);
-            return wp.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+            using var wi = WindowsIdentity.GetCurrent();
+            var wp = new WindowsPrincipal(wi);
+            return wp.IsInRole(WindowsBuiltInRole.Administrator);
         }
         catch { return false; }
     }

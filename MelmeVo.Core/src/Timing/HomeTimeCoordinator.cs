@@ -1,13 +1,14 @@
+using MelmeVo.Core.Abstractions;
 using MelmeVo.Core.Models;
 
 namespace MelmeVo.Core.Timing;
 
 public sealed class HomeTimeCoordinator
 {
-    private readonly Abstractions.ISettingsRepository _repo;
+    private readonly ISettingsRepository _repo;
     private readonly TimeStateService _state;
 
-    public HomeTimeCoordinator(Abstractions.ISettingsRepository repo, TimeStateService state)
+    public HomeTimeCoordinator(ISettingsRepository repo, TimeStateService state)
     {
         _repo = repo;
         _state = state;
